@@ -205,7 +205,8 @@ namespace NationalInstruments.Skyline.MessageBus
             }
             if (message.MessageType != null && _callbacks.TryGetValue(message.MessageType, out var callback))
             {
-                callback(message);
+                // Off the consumer's thread, so that a callback may wait for another message.
+                Task.Run(() => callback(message));
             }
         }
     }
