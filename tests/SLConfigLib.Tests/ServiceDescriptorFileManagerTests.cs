@@ -95,7 +95,7 @@ namespace NationalInstruments.Skyline.ServerConfiguratorLibrary.Tests
             reread.GetUserAccountCredentials(out string userName, out string password);
             Assert.Equal(("svc", "secret"), (userName, password));
             Assert.Equal(Info().Count, reread.GetServiceDescriptorInfo().Count);
-            Assert.Equal(new[] { path }, Directory.GetFiles(_folder).Where(f => f != Path.Combine(_folder, "web_group_1.json")));
+            Assert.Equal(new[] { path }, Directory.GetFiles(_folder));
         }
 
         [Fact]
