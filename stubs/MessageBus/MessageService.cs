@@ -81,7 +81,7 @@ namespace NationalInstruments.Skyline.MessageBus
         /// <param name="message"> The request. </param>
         public void PublishRequest(RequestMessage message)
         {
-            Publish(ExchangeName, message.GetType().FullName, message, message.CorrelationId, _queueName, null);
+            Publish(message, message.CorrelationId, _queueName);
         }
 
         /// <summary>
@@ -111,7 +111,7 @@ namespace NationalInstruments.Skyline.MessageBus
         /// <param name="message"> The message. </param>
         public void PublishBroadcast(BroadcastMessage message)
         {
-            Publish(ExchangeName, message.GetType().FullName, message, null, null, null);
+            Publish(message, null, null);
         }
 
         /// <summary>
@@ -121,7 +121,7 @@ namespace NationalInstruments.Skyline.MessageBus
         /// <param name="ignoreResponse"> Whether a receiver's answer is ignored. </param>
         public void PublishRoutedMessage(RoutedMessage message, bool ignoreResponse)
         {
-            Publish(ExchangeName, message.GetType().FullName, message, null, ignoreResponse ? null : _queueName, null);
+            Publish(message, null, ignoreResponse ? null : _queueName);
         }
 
         /// <summary>
@@ -132,7 +132,7 @@ namespace NationalInstruments.Skyline.MessageBus
         /// <param name="error"> The error to report instead of a result, or null. </param>
         public void PublishResponse(GenericMessage request, ResponseMessage response, string error = null)
         {
-            Publish(string.Empty, request.ReplyTo, response, request.CorrelationId, null, error);
+            Publish(response, request.CorrelationId, null, request.ReplyTo, error);
         }
 
         /// <summary>
@@ -170,19 +170,24 @@ namespace NationalInstruments.Skyline.MessageBus
             _model.Dispose();
         }
 
-        private void Publish(string exchange, string routingKey, object message, string correlationId, string replyTo, string error)
+        /// <summary>
+        /// Publishes a message to the services registered for its type or, when <paramref name="answerQueue"/> is given,
+        /// to that queue alone.
+        /// </summary>
+        private void Publish(object message, string correlationId, string replyTo, string answerQueue = null, string error = null)
         {
+            string messageType = message.GetType().FullName;
             lock (_model)
             {
                 var properties = _model.CreateBasicProperties();
-                properties.Type = message.GetType().FullName;
+                properties.Type = messageType;
                 properties.CorrelationId = correlationId;
                 properties.ReplyTo = replyTo;
                 if (error != null)
                 {
                     properties.Headers = new Dictionary<string, object> { [ErrorHeader] = error };
                 }
-                _model.BasicPublish(exchange, routingKey, properties, Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(message)));
+                _model.BasicPublish(answerQueue == null ? ExchangeName : string.Empty, answerQueue ?? messageType, properties, Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(message)));
             }
         }
 
