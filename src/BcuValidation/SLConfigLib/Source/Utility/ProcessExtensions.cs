@@ -25,7 +25,7 @@ namespace NationalInstruments.Skyline.ServerConfiguratorLibrary.Utility
             this Process process,
             CancellationToken token)
         {
-            return RunAsync(process, -1, token);
+            return RunAsync(process, Timeout.Infinite, token);
         }
 
         /// <summary>
@@ -51,7 +51,7 @@ namespace NationalInstruments.Skyline.ServerConfiguratorLibrary.Utility
                 process.Start();
                 try
                 {
-                    if (timeout == -1)
+                    if (timeout == Timeout.Infinite)
                     {
                         await tcs.Task.WaitAsync(token).ConfigureAwait(false);
                     }
