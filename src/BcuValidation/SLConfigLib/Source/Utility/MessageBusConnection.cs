@@ -91,8 +91,8 @@ namespace NationalInstruments.Skyline.ServerConfiguratorLibrary.Utility
             try
             {
                 manager.OpenConnection(timeoutMilliseconds);
-                var b = new MessageServiceBuilder(ServiceName) { ConnectionManager = manager };
-                _messageService = new MessageService(b);
+                var builder = new MessageServiceBuilder(ServiceName) { ConnectionManager = manager };
+                _messageService = new MessageService(builder);
                 _manager = manager;
             }
             catch
@@ -130,8 +130,8 @@ namespace NationalInstruments.Skyline.ServerConfiguratorLibrary.Utility
             {
                 // AmqpConnectionManager.OpenConnection blocks. Dispatch this work to another thread.
                 await Task.Run(() => { manager.OpenConnection(timeout); }, token).ConfigureAwait(false);
-                var b = new MessageServiceBuilder(ServiceName) { ConnectionManager = manager };
-                _messageService = new MessageService(b);
+                var builder = new MessageServiceBuilder(ServiceName) { ConnectionManager = manager };
+                _messageService = new MessageService(builder);
                 _manager = manager;
             }
             catch
