@@ -237,14 +237,14 @@ namespace NationalInstruments.Skyline.ServerConfiguratorLibrary.Utility
             if (_niSharedDir64 == null)
             {
                 // Remove trailing directory separator if present
-                if (Skyline.MessageBus.SkylinePathConstants.SharedProgramFilesDirectory[Skyline.MessageBus.SkylinePathConstants.SharedProgramFilesDirectory.Length - 1] ==
+                if (SkylinePathConstants.SharedProgramFilesDirectory[SkylinePathConstants.SharedProgramFilesDirectory.Length - 1] ==
                     Path.DirectorySeparatorChar)
                 {
-                    _niSharedDir64 = Skyline.MessageBus.SkylinePathConstants.SharedProgramFilesDirectory.Remove(Skyline.MessageBus.SkylinePathConstants.SharedProgramFilesDirectory.Length - 1);
+                    _niSharedDir64 = SkylinePathConstants.SharedProgramFilesDirectory.Remove(SkylinePathConstants.SharedProgramFilesDirectory.Length - 1);
                 }
                 else
                 {
-                    _niSharedDir64 = Skyline.MessageBus.SkylinePathConstants.SharedProgramFilesDirectory;
+                    _niSharedDir64 = SkylinePathConstants.SharedProgramFilesDirectory;
                 }
             }
             return _niSharedDir64;
