@@ -163,8 +163,7 @@ namespace NationalInstruments.Skyline.ServerConfiguratorLibrary.Utility
         /// </param>
         public void SetPostgresArguments(string databasePath)
         {
-            string postgresArgs = CreatePostgresArguments(databasePath);
-            ServiceGroup.Properties[PostgresArguments] = postgresArgs;
+            ServiceGroup.Properties[PostgresArguments] = CreatePostgresArguments(databasePath);
         }
 
         #region Private Members
@@ -414,8 +413,7 @@ namespace NationalInstruments.Skyline.ServerConfiguratorLibrary.Utility
             }
 
             databasePath = databasePath.Replace("\"", string.Empty);
-            string postgresArgs = string.Concat("-D \"", databasePath, "\"");
-            return postgresArgs;
+            return string.Concat("-D \"", databasePath, "\"");
         }
         #endregion
     }
