@@ -101,12 +101,12 @@ namespace NationalInstruments.Skyline.ServerConfiguratorLibrary.Utility
             }
         }
 
-        private string ReplacePathsInCommand(JProperty property, JObject probe)
+        private void ReplacePathsInCommand(JProperty property, JObject probe)
         {
             string propertyName = property.Name;
             if (propertyName.ToUpperInvariant() != "COMMAND")
             {
-                return propertyName;
+                return;
             }
 
             string command = ParseString(probe[propertyName]);
@@ -115,8 +115,6 @@ namespace NationalInstruments.Skyline.ServerConfiguratorLibrary.Utility
             {
                 probe[propertyName] = updatedValue;
             }
-
-            return propertyName;
         }
 
         private void ReplacePathsInArguments(JProperty property, JObject probe)
